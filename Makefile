@@ -3,8 +3,9 @@
 OUT = build
 PAYLOAD = $(OUT)/app.zip
 
-$(OUT)/Setup.exe: src/Program.cs $(PAYLOAD)
-	mcs -target:winexe -out:$@ -r:System.Windows.Forms -r:System.Drawing \
+# Setup.exe does not reference the WScript.Shell stand-in: CreateObject finds it beside Setup.exe.
+$(OUT)/Setup.exe: src/Program.cs $(PAYLOAD) $(OUT)/WScriptShell.dll
+	mcs -target:winexe -out:$@ -r:System.Windows.Forms -r:System.Drawing -r:Microsoft.VisualBasic \
 		-r:System.IO.Compression -r:System.IO.Compression.FileSystem \
 		-resource:$(PAYLOAD),app.zip src/Program.cs
 
@@ -15,6 +16,10 @@ $(OUT)/app.zip: $(OUT)/jalvofen_desktop.exe
 $(OUT)/jalvofen_desktop.exe: stubs/JalvofenDesktop.cs
 	mkdir -p $(OUT)
 	mcs -target:winexe -out:$@ -r:System.Windows.Forms $<
+
+$(OUT)/WScriptShell.dll: stubs/WScriptShell.cs
+	mkdir -p $(OUT)
+	mcs -target:library -out:$@ $<
 
 test: $(OUT)/Setup.exe
 	xvfb-run -a bash tests/run.sh

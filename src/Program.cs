@@ -198,8 +198,8 @@ static class Setup
     static void Shortcut(string lnk, string target, string dir)
     {
         // WScript.Shell is called late-bound, so no COM interop reference is needed.
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
-        object shell = Activator.CreateInstance(t);
+        object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
+        Type t = shell.GetType();
         object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
         Type ls = sc.GetType();
         ls.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { target });
