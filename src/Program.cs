@@ -143,9 +143,10 @@ static class Setup
             foreach (ZipArchiveEntry e in zip.Entries)
             {
                 string target = Path.GetFullPath(Path.Combine(dest, e.FullName.Replace('\\', '/')));
-                // Entries whose resolved full path does not start with the install folder are
-                // skipped.
-                if (!target.StartsWith(dest, StringComparison.OrdinalIgnoreCase)) continue;
+                // Entries whose resolved full path does not lie inside the install folder are
+                // skipped. The separator keeps a sibling such as "JalvofenDesktopOld" out.
+                if (!target.StartsWith(dest + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    continue;
                 // Directory entries have an empty Name or a trailing separator.
                 if (e.FullName.EndsWith("/") || e.FullName.EndsWith("\\") || e.Name == "")
                 {
