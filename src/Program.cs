@@ -73,6 +73,10 @@ static class Setup
         form.Controls.AddRange(new Control[] { title, line, bar, note });
 
         int code = 0;
+        // The window refuses to close until the install has ended, because closing it would end the
+        // process and its background install thread, leaving a half-done install behind.
+        bool installing = true;
+        form.FormClosing += delegate(object sender, FormClosingEventArgs e) { e.Cancel = installing; };
         // Installing starts only once the window is visible. It runs on a background thread so the
         // marquee keeps moving. Every UI change goes back through BeginInvoke because controls
         // belong to the UI thread.
@@ -89,7 +93,7 @@ static class Setup
                             line.Text = m;
                         }));
                     });
-                    form.BeginInvoke(new Action(delegate() { form.Close(); }));
+                    form.BeginInvoke(new Action(delegate() { installing = false; form.Close(); }));
                 }
                 catch (Exception ex)
                 {
@@ -100,6 +104,7 @@ static class Setup
                     {
                         MessageBox.Show(form, "Imeshindikana kusakinisha / Installation failed:\n\n" + ex.Message,
                             "Jalvofen Desktop", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        installing = false;
                         form.Close();
                     }));
                 }
@@ -168,14 +173,15 @@ static class Setup
 
         string uninstall = Path.Combine(dest, "uninstall.cmd");
         // The last script line waits 2 seconds in a detached window before removing the folder,
-        // because the script itself lives inside it.
+        // because the script itself lives inside it. That cmd /c drops only the outermost quotes, so
+        // the path keeps its own and may contain spaces.
         File.WriteAllText(uninstall,
             "@echo off\r\n" +
             "taskkill /F /IM jalvofen_desktop.exe >nul 2>&1\r\n" +
             "del \"%APPDATA%\\Microsoft\\Windows\\Start Menu\\Programs\\Jalvofen Desktop.lnk\" >nul 2>&1\r\n" +
             "del \"%USERPROFILE%\\Desktop\\Jalvofen Desktop.lnk\" >nul 2>&1\r\n" +
             "reg delete \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\JalvofenDesktop\" /f >nul 2>&1\r\n" +
-            "start \"\" /min cmd /c \"timeout /t 2 >nul & rmdir /s /q \"\"" + dest + "\"\"\"\r\n");
+            "start \"\" /min cmd /c \"timeout /t 2 >nul & rmdir /s /q \"" + dest + "\"\"\r\n");
 
         // The per-user key needs no admin rights and lists the app among installed programs.
         using (RegistryKey uk = Registry.CurrentUser.CreateSubKey(

@@ -46,7 +46,7 @@ sleep 0.5
     && [ ! -e "$app/leftover.txt" ] && [ -f "$app/jalvofen_desktop.exe" ] \
     && grep -qx "TargetPath=$app/jalvofen_desktop.exe" "$HOME/Desktop/Jalvofen Desktop.lnk" \
     && grep -qx "TargetPath=$app/jalvofen_desktop.exe" "Jalvofen Desktop.lnk" \
-    && grep -qF "\"\"$app\"\"" "$app/uninstall.cmd" \
+    && grep -qF "rmdir /s /q \"$app\"\"" "$app/uninstall.cmd" \
     && grep -qF 'reg delete "HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\JalvofenDesktop"' "$app/uninstall.cmd" \
     && value DisplayVersion 1.4.2 && value UninstallString "&quot;$app/uninstall.cmd&quot;" && opened
 result $? "quiet install"
@@ -77,6 +77,31 @@ make -s -C "$root" OUT="$HOME/build" PAYLOAD="$HOME/build/payload.zip" > /dev/nu
 setup=$HOME/build/Setup.exe run /q && [ -d "$app/empty" ] && [ -f "$app/sub/a.txt" ] \
     && [ -z "$(find "${app%/*}" -mindepth 1 -maxdepth 1 ! -name JalvofenDesktop)" ]
 result $? "payload entries"
+
+# Asking the window to close mid-install, as its close button does, leaves it open until the install has
+# finished. A payload of many files keeps the install running long enough to ask.
+fresh
+mkdir "$HOME/build" && python3 -c "
+import sys, zipfile
+with zipfile.ZipFile(sys.argv[2], 'w') as z:
+    z.write(sys.argv[1], 'jalvofen_desktop.exe')
+    for i in range(30000): z.writestr('many/%d' % i, '')
+" "$root/build/jalvofen_desktop.exe" "$HOME/build/payload.zip"
+make -s -C "$root" OUT="$HOME/build" PAYLOAD="$HOME/build/payload.zip" > /dev/null
+setup=$HOME/build/Setup.exe run & pid=$!
+window=$(timeout 60 xdotool search --sync --name "Jalvofen Desktop 1.4.2") && python3 -c "
+import ctypes, sys
+x = ctypes.CDLL('libX11.so.6')
+x.XOpenDisplay.restype = ctypes.c_void_p
+d = ctypes.c_void_p(x.XOpenDisplay(None))
+w = int(sys.argv[1])
+# A ClientMessage event: WM_PROTOCOLS with WM_DELETE_WINDOW, laid out as longs.
+e = (ctypes.c_long * 24)(33, 0, 0, 0, w, x.XInternAtom(d, b'WM_PROTOCOLS', 0), 32, x.XInternAtom(d, b'WM_DELETE_WINDOW', 0))
+x.XSendEvent(d, w, 0, 0, e)
+x.XFlush(d)
+" $window
+wait $pid && [ $(ls "$app/many" | wc -l) = 30000 ] && opened
+result $? "closing the window mid-install"
 
 # The apps that Setup opened are ended by their ids.
 for h in "${homes[@]}"; do
