@@ -28,6 +28,17 @@ value()
 # Setup runs with a time limit, so a window that never closes fails its case instead of hanging.
 run() { timeout 60 mono "${setup:-$root/build/Setup.exe}" "$@" > out 2> err; }
 
+# Builds $HOME/build/Setup.exe on a payload of the stand-in app and what the given Python lines add to z.
+payload()
+{
+    mkdir "$HOME/build" && python3 -c "
+import sys, zipfile
+with zipfile.ZipFile(sys.argv[2], 'w') as z:
+    z.write(sys.argv[1], 'jalvofen_desktop.exe')
+$1" "$root/build/jalvofen_desktop.exe" "$HOME/build/payload.zip"
+    make -s -C "$root" OUT="$HOME/build" PAYLOAD="$HOME/build/payload.zip" > /dev/null
+}
+
 result()
 {
     if [ "$1" = 0 ]; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAILED: $2"; fi
@@ -64,16 +75,11 @@ result $? "failed quiet install"
 
 # Payload entries land in the install folder, and those that resolve outside it are skipped.
 fresh
-mkdir "$HOME/build" && python3 -c "
-import sys, zipfile
-with zipfile.ZipFile(sys.argv[2], 'w') as z:
-    z.write(sys.argv[1], 'jalvofen_desktop.exe')
+payload "
     z.writestr('empty/', '')
     z.writestr('sub/a.txt', 'a')
     z.writestr('../outside.txt', 'x')
-    z.writestr('../JalvofenDesktopOld/x.txt', 'x')
-" "$root/build/jalvofen_desktop.exe" "$HOME/build/payload.zip"
-make -s -C "$root" OUT="$HOME/build" PAYLOAD="$HOME/build/payload.zip" > /dev/null
+    z.writestr('../JalvofenDesktopOld/x.txt', 'x')"
 setup=$HOME/build/Setup.exe run /q && [ -d "$app/empty" ] && [ -f "$app/sub/a.txt" ] \
     && [ -z "$(find "${app%/*}" -mindepth 1 -maxdepth 1 ! -name JalvofenDesktop)" ]
 result $? "payload entries"
@@ -81,13 +87,8 @@ result $? "payload entries"
 # Asking the window to close mid-install, as its close button does, leaves it open until the install has
 # finished. A payload of many files keeps the install running long enough to ask.
 fresh
-mkdir "$HOME/build" && python3 -c "
-import sys, zipfile
-with zipfile.ZipFile(sys.argv[2], 'w') as z:
-    z.write(sys.argv[1], 'jalvofen_desktop.exe')
-    for i in range(30000): z.writestr('many/%d' % i, '')
-" "$root/build/jalvofen_desktop.exe" "$HOME/build/payload.zip"
-make -s -C "$root" OUT="$HOME/build" PAYLOAD="$HOME/build/payload.zip" > /dev/null
+payload "
+    for i in range(30000): z.writestr('many/%d' % i, '')"
 setup=$HOME/build/Setup.exe run & pid=$!
 window=$(timeout 60 xdotool search --sync --name "Jalvofen Desktop 1.4.2") && python3 -c "
 import ctypes, sys
