@@ -206,8 +206,7 @@ static class Setup
     {
         // WScript.Shell is called late-bound, so no COM interop reference is needed.
         object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
-        Type t = shell.GetType();
-        object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
+        object sc = shell.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
         Type ls = sc.GetType();
         ls.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { target });
         ls.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { dir });
