@@ -207,11 +207,11 @@ static class Setup
         // WScript.Shell is called late-bound, so no COM interop reference is needed.
         object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         object sc = shell.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
-        Type ls = sc.GetType();
-        ls.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { target });
-        ls.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { dir });
-        ls.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { target + ",0" });
-        ls.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { "Jalvofen Desktop" });
-        ls.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
+        Type shortcutType = sc.GetType();
+        shortcutType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { target });
+        shortcutType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { dir });
+        shortcutType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { target + ",0" });
+        shortcutType.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { "Jalvofen Desktop" });
+        shortcutType.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
     }
 }
